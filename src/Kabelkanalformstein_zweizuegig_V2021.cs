@@ -35,8 +35,8 @@ namespace Subassembly
             string proxyDllTemplateFile = Path.Combine(proxyDllTemplateDir, "ProxyDllTemplate.tpl");
 
             bool createProxy = false;
-            // Rebuild when the library is missing or older than the template; equal timestamps
-            // keep the existing library.
+            // Rebuild when the library is missing or older than the template; equal timestamps, or
+            // no template, keep the existing library.
             if (!System.IO.File.Exists(proxyDllFile))
                 createProxy = true;
             else if (System.IO.File.Exists(proxyDllTemplateFile))
@@ -45,12 +45,6 @@ namespace Subassembly
                 DateTime proxyDllTemplateTime = System.IO.File.GetLastWriteTime(proxyDllTemplateFile);
                 if (proxyDllTime < proxyDllTemplateTime)
                     createProxy = true;
-            }
-            else
-            {
-                // With a library present but no template, nothing is loaded and every static field
-                // stays null.
-                return;
             }
 
             if (createProxy)

@@ -72,13 +72,13 @@ public class SubassemblyTests : IDisposable
     }
 
     [Fact]
-    public void ProxyWithoutTemplateLoadsNothingSoCallsFail()
+    public void ProxyWithoutTemplateIsLoadedAsItIs()
     {
         Assert.Equal(0, Run().code);
         File.Delete(Template);
         var run = Run("Draw");
-        Assert.NotEqual(0, run.code);
-        Assert.Contains("NullReferenceException", run.error);
+        Assert.Equal(0, run.code);
+        Assert.Equal("Draw" + Names + "13.0.1361.0", run.output.Trim());
     }
 
     [Fact]
