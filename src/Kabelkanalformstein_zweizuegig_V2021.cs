@@ -69,8 +69,7 @@ namespace Subassembly
 
         private static void InitializeMethods(string dllFile)
         {
-            // Any load or lookup failure is caught, so fields assigned before it keep their values
-            // and the rest stay null.
+            // Any load or lookup failure is thrown on with its cause, so the type fails to initialize.
             try
             {
                 Assembly assembly = Assembly.LoadFrom(dllFile);
@@ -81,8 +80,9 @@ namespace Subassembly
                 _GetOutputParametersMethod = type.GetMethod("GetOutputParameters");
                 _subassemblyProxy = Activator.CreateInstance(type);
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                throw new ApplicationException("Failed to load the proxy library!", ex);
             }
         }
 
